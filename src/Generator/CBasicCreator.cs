@@ -1,0 +1,9 @@
+using ElraTec.Factory;
+
+namespace ElraTec.Generator
+{
+     abstract class CBasicCreator
+    {
+        public abstract CObjectBase Create();
+    }
+}
