@@ -9,7 +9,7 @@ namespace ElraTec.config
     /// </summary>
     class CConfig : CConfigFileBase
     {
-        private List<CJobItem> m_JobList;
+        private List<CJobItem> m_JobList = new List<CJobItem>();
         private List<string> m_FileIncludes;
         private List<string> m_FileExcludes;
         /// <summary>
