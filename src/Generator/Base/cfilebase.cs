@@ -5,7 +5,7 @@ using System.IO;
 namespace ElraTec.Generator.Base
 {
     /// <summary>
-    /// Splits a path into directory and file name, using backslash as the only separator.
+    /// Splits a path into directory and file name, at a backslash or a slash.
     /// </summary>
     class CFileBase
     {
@@ -25,13 +25,13 @@ namespace ElraTec.Generator.Base
             if(m_strPath.EndsWith(ending))
             {
                 CDebug.Info("CFileBase : "+ m_strPath);
-                var myStrings = m_strPath.Split(new char[] { '\\' });
+                var myStrings = m_strPath.Split(new char[] { '\\', '/' });
                 if (myStrings.Length > 0)
                 {
                     m_strFile= myStrings[myStrings.Length-1];
                 }
 
-                m_strPath= m_strPath.Replace("\\"+m_strFile,"");
+                m_strPath= m_strPath.Replace("\\"+m_strFile,"").Replace("/"+m_strFile,"");
             }
         }
 
@@ -66,15 +66,15 @@ namespace ElraTec.Generator.Base
                     m_strPath = files[files.Length-1];
                 }
             }
-            var myStrings = m_strPath.Split(new char[] { '\\' });
+            var myStrings = m_strPath.Split(new char[] { '\\', '/' });
             if (myStrings.Length > 0)
             {
                 m_strFile= myStrings[myStrings.Length-1];
                 CDebug.Info("Found File : "+m_strFile);
             }
-            // Replace removes every "\name" occurrence, including one that occurs earlier in the
-            // path.
-            m_strPath= m_strPath.Replace("\\"+m_strFile, "");
+            // Replace removes every "\name" and "/name" occurrence, including one that occurs
+            // earlier in the path.
+            m_strPath= m_strPath.Replace("\\"+m_strFile, "").Replace("/"+m_strFile, "");
             return true;
         
         }

@@ -10,7 +10,7 @@ namespace ElraTec.Generator.Twincat
 {
     /// <summary>
     /// Reads a TwinCAT system project (.tsproj), collecting its tasks and PLC projects and
-    /// gathering the .TcPou source files of each selected PLC.
+    /// gathering the .TcPOU source files of each selected PLC.
     /// </summary>
     class CProject : CProjectBase
     {
@@ -90,7 +90,7 @@ namespace ElraTec.Generator.Twincat
 
                 // Sources are searched in a folder named after the PLC next to the .tsproj,
                 // including subfolders.
-                foreach (string path in System.IO.Directory.GetFiles(m_ProjectFile.GetPath() + "\\" + plc, "*.TcPou", SearchOption.AllDirectories))
+                foreach (string path in System.IO.Directory.GetFiles(m_ProjectFile.GetPath() + "\\" + plc, "*.TcPOU", SearchOption.AllDirectories))
                 {
                     if (IsExcluded(path) == false)
                     {
