@@ -136,7 +136,6 @@ namespace ElraTec.VisualStudio
         public bool Start( string strVersion )
         {
             string strVsAppDTE = null;
-            Type visualStudioType = null;
 
             if (strVersion == null)
                 strVersion = getLatestVersion();
@@ -150,10 +149,9 @@ namespace ElraTec.VisualStudio
                 {
                     try
                     {
-                        visualStudioType = Type.GetTypeFromProgID(strVsAppDTE);
-                        if (visualStudioType != null)
+                        m_instance = (DTE2)Microsoft.VisualBasic.Interaction.CreateObject(strVsAppDTE);
+                        if (m_instance != null)
                         {
-                            m_instance = (DTE2)Activator.CreateInstance(visualStudioType);           
                             // Runs the IDE headless, so no dialog can block the unattended run.
                             m_instance.SuppressUI = true;
                             m_instance.MainWindow.Visible = false;
