@@ -87,6 +87,39 @@ namespace ElraTec.Tests
             return path;
         }
 
+        static string s_strTargets;
+
+        /// <summary>A new controller folder under STUB_TARGETS (see stubs/Controller); returns it.</summary>
+        public static string Controller(string address, string state, params string[] symbols)
+        {
+            if (s_strTargets == null)
+                Environment.SetEnvironmentVariable("STUB_TARGETS", s_strTargets = Temp());
+            string folder = Path.Combine(s_strTargets, address);
+            if (Directory.Exists(folder))
+                Directory.Delete(folder, true);
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "state"), state);
+            File.WriteAllLines(Path.Combine(folder, "symbols"), symbols);
+            return folder;
+        }
+
+        /// <summary>Writes a file on a controller's disk, "C:\\a\\b.xml" being C/a/b.xml.</summary>
+        public static void Disk(string controller, string path, string text)
+        {
+            string file = Path.Combine(controller, path.Replace(":", "").Replace('\\', '/'));
+            Directory.CreateDirectory(Path.GetDirectoryName(file));
+            File.WriteAllText(file, text);
+        }
+
+        /// <summary>The value of a controller's variable.</summary>
+        public static string Symbol(string controller, string name)
+        {
+            foreach (string line in File.ReadAllLines(Path.Combine(controller, "symbols")))
+                if (line.StartsWith(name + "="))
+                    return line.Substring(name.Length + 1);
+            return null;
+        }
+
         /// <summary>A fresh copy of a test-data folder.</summary>
         public static string Copy(string name)
         {

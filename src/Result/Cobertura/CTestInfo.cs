@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.Linq;
 using System.Xml;
 using System.Xml.XPath;
 
@@ -119,9 +120,9 @@ namespace ElraTec.Result.Cobertura
         {
             float fActual, fExpected, rate;
 
-            // Line rate 
+            // Line rate: the lines that ran at least once
             fExpected = GetLines();
-            fActual = m_Result.GetLines();
+            fActual = m_Result.GetResult().Values.Count(strCount => strCount != "0");
             
             rate = Divide(fActual, fExpected); 
             m_strLineRate = string.Format("{0:0.0#}", rate).Replace(",", ".");
@@ -131,7 +132,7 @@ namespace ElraTec.Result.Cobertura
 
             foreach (string strLine in m_Result.GetResult().Keys)
             {
-                if (m_ClassLineInfo.ContainsKey(strLine) && m_ClassLineInfo[strLine])
+                if (m_ClassLineInfo.ContainsKey(strLine) && m_ClassLineInfo[strLine] && m_Result.GetResult()[strLine] != "0")
                 {
                     fActual++;
                 }
