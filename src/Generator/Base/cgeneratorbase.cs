@@ -177,9 +177,9 @@ namespace ElraTec.Generator.Base
            // The install path is derived from the executable location; Debug and Release build
            // folders are mapped to fixed paths instead.
            m_strHome= System.Reflection.Assembly.GetExecutingAssembly().Location;
-           if (m_strHome.Contains("Generator\\bin"))
+           if (m_strHome.Contains("Generator\\bin") || m_strHome.Contains("Generator/bin"))
            {
-               m_strHome = m_strHome.Replace(@"Generator\bin\ElraTec.exe", "");
+               m_strHome = m_strHome.Replace(@"Generator\bin\ElraTec.exe", "").Replace("Generator/bin/ElraTec.exe", "");
            }
            if (m_strHome.Contains("bin\\Debug"))
            {

@@ -40,7 +40,7 @@ namespace ElraTec.Generator.Lasal
         private readonly String m_strDefaultToolPath = @"C:\Program Files (x86)\Sigmatek\Lasal\Class2\Bin\Lasal2.exe";
 
         /* Startup parameter */
-        private readonly String m_strScript = "/script:\"" + strKeyPath + "\"\\tmp.py";
+        private readonly String m_strScript = "/script:\"" + strKeyPath + "\\tmp.py\"";
         /* Template Locations inside Install Directory */
         private readonly String m_strTemplateBuild = "\\Generator\\template\\tmpBuild.py";
 
