@@ -13,6 +13,10 @@ namespace ElraTec.VisualStudio
         private bool m_bFinished = false;
         private DateTime m_sStartTime;
         private double m_r32Time;
+        // The event sources are kept here; otherwise they can be collected and stop firing.
+        private DTEEvents m_DteEvents;
+        private SolutionEvents m_SolutionEvents;
+        private BuildEvents m_BuildEvents;
 
         public void AttachEvents( DTE dte )
         {
@@ -21,10 +25,13 @@ namespace ElraTec.VisualStudio
 
             CDebug.Info("CEventHandler : Attach Tool Events");
 
-            dte.Events.DTEEvents.OnStartupComplete += StartupComplete;
-            dte.Events.SolutionEvents.Opened       += SolutionReady;
-            dte.Events.BuildEvents.OnBuildDone     += BuildDone;
-            dte.Events.BuildEvents.OnBuildBegin += BuildBegin;
+            m_DteEvents = dte.Events.DTEEvents;
+            m_SolutionEvents = dte.Events.SolutionEvents;
+            m_BuildEvents = dte.Events.BuildEvents;
+            m_DteEvents.OnStartupComplete += StartupComplete;
+            m_SolutionEvents.Opened       += SolutionReady;
+            m_BuildEvents.OnBuildDone     += BuildDone;
+            m_BuildEvents.OnBuildBegin += BuildBegin;
         }
 
         private void StartupComplete()

@@ -7,8 +7,7 @@ namespace ElraTec.config
     class CConfigFileBase
     {
         /// <summary>
-        /// Static, so once a file fails validation every later file in the process also reports
-        /// invalid.
+        /// Static, as the validation callback is; reset at the start of each validation.
         /// </summary>
         private static bool m_bValidFile = true;
         protected string m_strPath;
@@ -67,13 +66,16 @@ namespace ElraTec.config
             readerSettings.ValidationFlags |= System.Xml.Schema.XmlSchemaValidationFlags.ProcessSchemaLocation;
             readerSettings.ValidationFlags |= System.Xml.Schema.XmlSchemaValidationFlags.ReportValidationWarnings;
             readerSettings.ValidationEventHandler += eventHandler;
+            m_bValidFile = true;
 
             try
             {
-                XmlReader reader = XmlReader.Create(strPath, readerSettings);
-                // Reading to the end is what triggers the validation callbacks.
-                while (reader.Read())
+                using (XmlReader reader = XmlReader.Create(strPath, readerSettings))
                 {
+                    // Reading to the end is what triggers the validation callbacks.
+                    while (reader.Read())
+                    {
+                    }
                 }
             }
             catch (XmlException invP)

@@ -1,6 +1,9 @@
 using System.IO;
+using System.Reflection;
 using System.Xml;
+using ElraTec.Generator.Base;
 using ElraTec.Generator.Lasal;
+using ElraTec.License;
 using Xunit;
 
 namespace ElraTec.Tests
@@ -48,6 +51,27 @@ namespace ElraTec.Tests
             Assert.Contains("Testlib error during Testrun!", Run.Output);
             Assert.Equal(-15, Analyse(export, ""));
             Assert.Contains("Invalid <Connection> Entry!", Run.Output);
+            Assert.Equal(-15, Analyse(export, "<Connection>127.0.0.9</Connection>"));
+            Assert.Contains("Connection Failed!", Run.Output);
+
+            var generator = Run.JobList(Run.JobFile($"<Lasal analyse=\"1\"><Path>{export}</Path><Connection>127.0.0.9</Connection></Lasal>"))[0];
+            Assert.Equal(CGeneratorBase.EState_t.eError, typeof(CGeneratorBase).GetMethod("CreateResult", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(generator, null));
+        }
+
+        [Fact]
+        public void ResultNeedsValidInfoFile()
+        {
+            string controller = Controller();
+            string export = Data.Temp();
+            Data.Disk(controller, @"C:\testrun\coverage.xml", "<Result/>");
+            Data.Disk(controller, @"C:\testrun\junit.xml", "<testsuites/>");
+            Assert.Equal(-16, Analyse(export));
+            Assert.Contains("No valid info file", Run.Output);
+
+            new CAesFile(Path.Combine(export, "info.dat")).SetData("no xml");
+            Data.Disk(controller, @"C:\testrun\coverage.xml", "<Result/>");
+            Assert.Equal(-16, Analyse(export));
+            Assert.Contains("Info has invalid data", Run.Output);
         }
 
         [Fact]

@@ -20,6 +20,7 @@ namespace ElraTec.Tests
             File.WriteAllText(Path.Combine(path, "Screen.lpr"), "");
             Assert.Equal(-11, Run.Jobs(job));
             Assert.Contains(".......Failed!", Run.Output);
+            Assert.False(new ElraTec.Generator.LasalScreen.CProjectFile(Data.Temp()).SearchFile());
         }
     }
 }

@@ -134,6 +134,8 @@ namespace ElraTec.Tests
                 Lines("FUNCTION Test::Test\n\tIF x THEN\n\tEND_IF;\nEND_FUNCTION\n" +
                       "FUNCTION GLOBAL Test::Skip // --sccx\n\tIF x THEN\n\tEND_IF;\nEND_FUNCTION\n" +
                       "FUNCTION GLOBAL Test::D\n\tx := 1;\n\ts := \"IF THEN\"; // ELSE\n\t(* IF\n\tTHEN *)\n\tWHILE x DO\n\tEND_WHILE;\nEND_FUNCTION\n"));
+            Assert.Equal("E:7,9b,10,11b,12",
+                Lines("FUNCTION GLOBAL Test::E\n\tx := 1;\n\ts := \"http://h\"; IF x THEN\n\tEND_IF;\n\t(* a *) IF y THEN (* b *)\n\tEND_IF;\nEND_FUNCTION\n"));
         }
 
         [Fact]

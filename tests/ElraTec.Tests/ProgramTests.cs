@@ -57,16 +57,9 @@ namespace ElraTec.Tests
         {
             string file = Path.Combine(Data.Temp(), "bad.xml");
             File.WriteAllText(file, "<Build><Twincat>");
-            try
-            {
-                Assert.Empty(Run.JobList(file));
-                Assert.Contains("Invalid config file", Run.Output);
-            }
-            finally
-            {
-                // The validity flag is process-wide; later tests read good files.
-                typeof(CConfigFileBase).GetField("m_bValidFile", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, true);
-            }
+            Assert.Empty(Run.JobList(file));
+            Assert.Contains("Invalid config file", Run.Output);
+            Assert.Single(Run.JobList(Run.JobFile("<Twincat/>")));
         }
 
         [Fact]

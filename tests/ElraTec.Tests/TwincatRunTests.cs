@@ -82,6 +82,15 @@ namespace ElraTec.Tests
         }
 
         [Fact]
+        public void JUnitSkeletonIsWellFormed()
+        {
+            var text = new StringWriter();
+            using (var xml = new XmlTextWriter(text))
+                new ElraTec.Result.JUnit.CExport("0").AddStatistic(xml);
+            new XmlDocument().LoadXml(text.ToString());
+        }
+
+        [Fact]
         public void ConnectionStateMapping()
         {
             string state = Path.Combine(Controller(), "state");

@@ -98,10 +98,10 @@ namespace ElraTec.Generator.Base
                     strClasses = strClasses.Replace("%CLASSID", $"{prg.GetIdentifier()}");
                     string file = prg.GetPath();
                     // Makes the path relative to the project folder, e.g. "C:\\Prj\\POUs" under
-                    // "C:\\Prj" becomes "POUs", then "POUs\\Main.TcPOU" after the name is
+                    // "C:\\Prj" becomes "POUs\\", then "POUs\\Main.TcPOU" after the name is
                     // appended; the separators are then the system's own.
-                    file = file.Replace(m_ProjectFile.GetPath() + @"\", "");
-                    file = (file + @"\" + prg.GetClassName() + @"." + prg.GetFileEnding()).Replace('\\', System.IO.Path.DirectorySeparatorChar);
+                    file = (file + @"\").Replace(m_ProjectFile.GetPath() + @"\", "");
+                    file = (file + prg.GetClassName() + @"." + prg.GetFileEnding()).Replace('\\', System.IO.Path.DirectorySeparatorChar);
                     strClasses = strClasses.Replace("%SOURCE", file);
 
                     foreach (ElraTec.Result.Cobertura.CMethod m in prg.GetCodeInfo())

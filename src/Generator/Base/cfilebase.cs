@@ -56,14 +56,19 @@ namespace ElraTec.Generator.Base
                 CDebug.Error("No Path or Filename configured!");
                 return false;
             }
-            // With several matches the last one in the GetFiles order wins. With none, the
-            // directory itself is split as if it were a file.
+            // With several matches the last one in the GetFiles order wins. With none, no file
+            // name is set and false is returned.
             if(!strPath.EndsWith(ending))
             {
                 string[] files = Directory.GetFiles(strPath, "*"+ending, SearchOption.AllDirectories);
                 if(files.Length!=0)
                 {
                     m_strPath = files[files.Length-1];
+                }
+                else
+                {
+                    CDebug.Error("No "+ending+" file found in "+strPath);
+                    return false;
                 }
             }
             var myStrings = m_strPath.Split(new char[] { '\\', '/' });

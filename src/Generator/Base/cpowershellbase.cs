@@ -41,6 +41,7 @@ namespace ElraTec.Generator.Base
                 m_strPowershellVersion = "Powershell "+major+"."+minor+"."+build;
                 CDebug.Info2(m_strPowershellVersion);
             }
+            ps.Dispose();
         }
         public Collection<PSObject> Execute(string strScript)
         {

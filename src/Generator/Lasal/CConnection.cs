@@ -41,8 +41,12 @@ namespace ElraTec.Generator.Lasal
 
         public override bool Connect(String strIp)
         {
-            // A handle is opened even when going online fails, and it is not closed on the false
-            // return.
+            // A handle left open by an earlier Connect is closed first, and a handle that cannot go
+            // online is closed again.
+            if (m_ConnectionHandle != 0)
+            {
+                Disconnect();
+            }
             m_ConnectionHandle = Lasal32.OcbOpen();
             if(Lasal32.OnlineH(m_ConnectionHandle, "TCP:" + strIp, 0, 0, 0, 0))
             {
@@ -51,6 +55,7 @@ namespace ElraTec.Generator.Lasal
                 CDebug.Info("Connected to " + strIp + " Controller - CRC = " + m_u32Checksum.ToString(), 50, "Connect");
                 return true;
             }
+            Disconnect();
             return false;
         }
 

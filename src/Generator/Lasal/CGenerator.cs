@@ -298,9 +298,9 @@ namespace ElraTec.Generator.Lasal
             else
             {
                 CDebug.Error("Connection Failed!");
+                return EState_t.eError;
             } 
 
-            // A failed connection is logged but still returns eDone.
             return CGeneratorBase.EState_t.eDone;
 
         }
@@ -356,6 +356,7 @@ namespace ElraTec.Generator.Lasal
                 if (m_Connection.ReadFile(m_strCoveragePath, strLocalFile) == false)
                 {
                     CDebug.Error("Failed to get coverage File " + m_strCoveragePath);
+                    m_Connection.Disconnect();
                     return EState_t.eError;
                 }
 
@@ -381,11 +382,16 @@ namespace ElraTec.Generator.Lasal
                 
 
             }
+            else
+            {
+                eStatus = EState_t.eError;
+            }
 
             // The controller files are deleted even when a download failed or no connection was
             // made.
             m_Connection.DeleteFile(m_strJuniPath);
             m_Connection.DeleteFile(m_strCoveragePath);
+            m_Connection.Disconnect();
             return eStatus;
         }
 

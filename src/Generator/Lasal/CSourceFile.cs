@@ -99,6 +99,12 @@ namespace ElraTec.Generator.Lasal
                         bFunctionPart = GetFunctionName(strLine);
                         break;
                     }
+                    // A function that ends before any code line gets no marker.
+                    if(isFunctionEnd(strLine))
+                    {
+                        ResetState();
+                        break;
+                    }
                     if(IgnoreFunctionDeclaration(strLine))
                     {
                         // nextCode starts as the current line; it is raised to line+1 only when
@@ -160,12 +166,14 @@ namespace ElraTec.Generator.Lasal
                     }
                     // Inline comments are stripped first so keywords inside them are not taken for
                     // control flow.
-                    myMatch = CRegexBase.SearchPattern(strLine,@"(?<BEGIN>^.*?)(?<COMMENT>\(\*.*\*\))");
-                    if(myMatch!=null)
+                    myMatch = CRegexBase.SearchPattern(strLine,@"(?<BEGIN>^.*?)(?<COMMENT>\(\*.*?\*\))");
+                    while(myMatch!=null)
                     {
                         strLine = strLine.Replace(myMatch.Groups["COMMENT"].Value, "");
+                        myMatch = CRegexBase.SearchPattern(strLine,@"(?<BEGIN>^.*?)(?<COMMENT>\(\*.*?\*\))");
                     }
-                    myMatch = CRegexBase.SearchPattern(strLine,@"(?<BEGIN>^.*?)(?<COMMENT>\/\/.*)");
+                    // A // inside a string literal does not start a comment.
+                    myMatch = CRegexBase.SearchPattern(strLine,@"(?<BEGIN>^([^""]|""[^""]*"")*?)(?<COMMENT>\/\/.*)");
                     if(myMatch!=null)
                     {
                         strLine = myMatch.Groups["BEGIN"].Value;
@@ -173,7 +181,7 @@ namespace ElraTec.Generator.Lasal
                     // Each string literal is swapped for a numbered placeholder such as "%0%", so
                     // keywords inside strings are not matched; identical literals share one
                     // placeholder. They are restored after instrumentation.
-                    myMatch = CRegexBase.SearchPattern(strLine,@"(?<BEGIN>.*)(?<String>"".*"")(?<EOL>.*)");
+                    myMatch = CRegexBase.SearchPattern(strLine,@"(?<BEGIN>.*?)(?<String>"".*?"")(?<EOL>.*)");
                     Dictionary<string, string> stringdict = new Dictionary<string, string>();
                     while(myMatch!=null)
                     {
@@ -187,7 +195,7 @@ namespace ElraTec.Generator.Lasal
                             stringdict.Add(myMatch.Groups["String"].Value, replacestr);
                         }
                         strLine= strLine.Replace(myMatch.Groups["String"].Value,replacestr);
-                        myMatch = CRegexBase.SearchPattern(myMatch.Groups["EOL"].Value,@"(?<BEGIN>.*)(?<String>"".*"")(?<EOL>.*)");
+                        myMatch = CRegexBase.SearchPattern(myMatch.Groups["EOL"].Value,@"(?<BEGIN>.*?)(?<String>"".*?"")(?<EOL>.*)");
                     }
                     // After THEN, ELSE, DO, a case label or an END_ keyword, a marker for the next
                     // line number is inserted behind the keyword.
@@ -197,8 +205,8 @@ namespace ElraTec.Generator.Lasal
                         UInt32 nextCode=  m_s32LineCounter+1;
                         bool bType=true;
                         strLine = "%1 \n TestLib_LineCovered(%id,%nb); %2";
-                        strLine = strLine.Replace("%1", myMatch.Groups["Code"].Value);
-                        strLine = strLine.Replace("%2", myMatch.Groups["EOL"].Value);
+                        // One pass, so a "%2%" string placeholder inside the code is kept.
+                        strLine = Regex.Replace(strLine, "%1|%2", m => m.Value == "%1" ? myMatch.Groups["Code"].Value : myMatch.Groups["EOL"].Value);
                         strLine = strLine.Replace("%id", GetIdentifier().ToString());
                         strLine = strLine.Replace("%nb", nextCode.ToString());
                         // Lines closing a block are recorded with bType false, the others with

@@ -59,6 +59,12 @@ internal class CExport : CResultFile
             }catch (XmlException ex)
             {
                 CDebug.Error("Info has invalid data : " + ex.Message);
+                m_Result = null;
+                return;
+            }catch (System.Security.Cryptography.CryptographicException ex)
+            {
+                CDebug.Error("Info has invalid data : " + ex.Message);
+                m_Result = null;
                 return;
             }
 
@@ -68,6 +74,7 @@ internal class CExport : CResultFile
             if (node == null)
             {
                 CDebug.Error("Info has invalid data : " + m_strInfoFile);
+                m_Result = null;
                 return;
             }
 
@@ -119,7 +126,7 @@ internal class CExport : CResultFile
                      TestResult.AddLine(nodeLineInfo.Attributes["Nb"].InnerText, nodeLineInfo.Attributes["Count"].InnerText);
                  }
 
-                 if (m_Result.ContainsKey(TestResult.GetId()))
+                 if (m_Result != null && m_Result.ContainsKey(TestResult.GetId()))
                  {
                      m_Result[TestResult.GetId()].AddResult(TestResult); 
                  }
@@ -134,6 +141,11 @@ internal class CExport : CResultFile
         {
 
             CDebug.Info("CExport::Create : " + m_strOutputFile);
+            if (m_Result == null)
+            {
+                CDebug.Error("No valid info file : " + m_strInfoFile);
+                return false;
+            }
             string strClassString = "";
             string strPkgString;
             string strMethodString;
@@ -179,7 +191,7 @@ internal class CExport : CResultFile
                     CMethod method = m_Method[strName]; 
                     string strMethodLineString = "";
                     strMethodString = AddFunction(strMethodString, method.GetName());
-                    KeyValuePair<string, string>[] lineList = method.GetLineInfo();
+                    KeyValuePair<string, bool>[] lineList = method.GetBranchInfo();
                     
                     int s32MethodLines = 0;
                     int s32MethodHitLines = 0;

@@ -50,7 +50,7 @@ namespace ElraTec.Result.Cobertura
 
             foreach (XmlNode nodeInfo in node.SelectSingleNode("lines").SelectNodes("line"))
             {
-                method.AddLineInfo(nodeInfo.Attributes["number"].InnerText, nodeInfo.Attributes["branch"].InnerText);
+                method.AddLineInfo(nodeInfo.Attributes["number"].InnerText, bool.Parse(nodeInfo.Attributes["branch"].InnerText));
                 m_ClassLineInfo.Add(nodeInfo.Attributes["number"].InnerText, bool.Parse(nodeInfo.Attributes["branch"].InnerText));
             }
 

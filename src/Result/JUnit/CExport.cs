@@ -33,9 +33,6 @@ namespace ElraTec.Result.JUnit
                     xml.WriteAttributeString("assertions", "");
                     xml.WriteAttributeString("classname", "");
                     xml.WriteAttributeString("time", "");
-                    // A second "assertions" attribute on the same element. An XmlTextWriter may
-                    // reject the duplicate, so check before relying on it.
-                    xml.WriteAttributeString("assertions", "");
                     xml.WriteElementString("passed", null);
                     xml.WriteElementString("skipped", null);
                     xml.WriteStartElement("failure");
