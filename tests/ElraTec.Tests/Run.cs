@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
+using System.Threading.Tasks;
 using ElraTec.config;
 using ElraTec.Generator.Base;
 
@@ -66,10 +67,12 @@ namespace ElraTec.Tests
             });
         }
 
-        /// <summary>Runs the jobs of the file and returns the exit code they give.</summary>
-        public static int Jobs(string elements)
+        /// <summary>Runs the jobs of the file and returns the exit code they give; a finished task
+        /// makes their waits return at once.</summary>
+        public static int Jobs(string elements, Task task = null)
         {
             var list = JobList(JobFile(elements));
+            list.ForEach(generator => generator.SetTask(task));
             string parsed = Output;
             int code = Capture(() => (int)Call("ExecuteJobs", list));
             Output = parsed + Output;

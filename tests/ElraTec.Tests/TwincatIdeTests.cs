@@ -51,6 +51,11 @@ namespace ElraTec.Tests
         {
             string path = Data.Copy("twincat");
             string project = Path.Combine(path, "TcProject", "Plc1", "Plc1.plcproj");
+            // A second PLC with a title comes after the one without.
+            Directory.CreateDirectory(Path.Combine(path, "TcProject", "Plc2"));
+            File.Copy(project, Path.Combine(path, "TcProject", "Plc2", "Plc2.plcproj"));
+            string system = Path.Combine(path, "TcProject", "TcProject.tsproj");
+            File.WriteAllText(system, File.ReadAllText(system).Replace("</Plc>", "<Project Name=\"Plc2\" PrjFilePath=\"Plc2\\Plc2.plcproj\" AmsPort=\"852\"/></Plc>"));
             File.WriteAllText(project, File.ReadAllText(project).Replace("<Title>CoverageDemo</Title>", ""));
             Assert.Equal(-13, Run.Jobs($"<Twincat library=\"1\"><Path>{path}</Path><Export>{Data.Temp()}</Export></Twincat>"));
             Assert.Contains("......Failed!", Run.Output);

@@ -1,4 +1,5 @@
 using System.IO;
+using System.Threading.Tasks;
 using System.Xml;
 using ElraTec.Generator.Twincat;
 using ElraTec.License;
@@ -43,6 +44,11 @@ namespace ElraTec.Tests
             Assert.Contains("Runtime : Twincat not started!", Run.Output);
             Assert.Equal(-12, Run.Jobs($"<Twincat run=\"1\"><Path>{path}</Path><Connection>127.0.0.1</Connection><Target>x65</Target></Twincat>"));
             Assert.Contains("Failed to set Targetplatform!", Run.Output);
+
+            string solution = Path.Combine(path, "TcSolution.sln");
+            File.WriteAllText(solution, "Project(\"{FAE04EC0}\") = \"Lib\", \"Lib\\Lib.csproj\", \"{1}\"\nEndProject\n" + File.ReadAllText(solution));
+            Assert.Equal(-12, Run.Jobs($"<Twincat run=\"1\"><Path>{path}</Path><Connection>127.0.0.1</Connection></Twincat>"));
+            Assert.Contains("Runtime : Twincat not started!", Run.Output);
         }
 
         [Fact]
@@ -73,12 +79,22 @@ namespace ElraTec.Tests
         }
 
         [Fact]
-        public void AnalyseNeedsInitializedTestlib()
+        public void AnalyseErrorPaths()
         {
             Controller("0");
             string path = Data.Copy("twincat");
-            Assert.Equal(-15, Run.Jobs($"<Twincat analyse=\"1\"><Path>{path}</Path><Connection>127.0.0.1</Connection></Twincat>"));
+            string job = $"<Twincat analyse=\"1\"><Path>{path}</Path><Connection>127.0.0.1</Connection></Twincat>";
+            Assert.Equal(-15, Run.Jobs(job));
             Assert.Contains("Testlib not initialized!", Run.Output);
+
+            // A test that never reports ready and a coverage file that is never written end with
+            // their codes; the finished task makes the waits return at once.
+            Data.Controller(Address, "Run", "PRG_TestLib.o_eState=1", "GVL_Test.bStart=FALSE");
+            Assert.Equal(-15, Run.Jobs(job, Task.CompletedTask));
+            Assert.Contains("Test not ready in time!", Run.Output);
+            Data.Controller(Address, "Run", "PRG_TestLib.o_eState=1", "GVL_Test.bStart=FALSE", "GVL_Test.bReady=FALSE", "PRG_SccX.i_bStart=FALSE");
+            Assert.Equal(-16, Run.Jobs(job, Task.CompletedTask));
+            Assert.Contains("Coverage file not written in time!", Run.Output);
         }
 
         [Fact]

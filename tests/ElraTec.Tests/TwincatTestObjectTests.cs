@@ -55,12 +55,22 @@ namespace ElraTec.Tests
             project.Load(Path.Combine(plc, "Plc1.plcproj"));
             var ns = new XmlNamespaceManager(project.NameTable);
             ns.AddNamespace("ns", "http://schemas.microsoft.com/developer/msbuild/2003");
-            Assert.Equal("3", project.SelectSingleNode("//ns:Parameter[ns:Key='U16MAXPOUIDX']/ns:Value", ns).InnerText);
-            Assert.Equal(CSourceFileBase.m_s32MaxLines.ToString(), project.SelectSingleNode("//ns:Parameter[ns:Key='U16MAXLINEIDX']/ns:Value", ns).InnerText);
+            string coverage = "//ns:PlaceholderReference[@Include='Codecoverage']//ns:Parameter[ns:Key='%']/ns:Value";
+            Assert.Equal("3", project.SelectSingleNode(coverage.Replace("%", "U16MAXPOUIDX"), ns).InnerText);
+            Assert.Equal(CSourceFileBase.m_s32MaxLines.ToString(), project.SelectSingleNode(coverage.Replace("%", "U16MAXLINEIDX"), ns).InnerText);
+            Assert.Equal("77", project.SelectSingleNode("//ns:LibraryReference//ns:Value", ns).InnerText);
 
             var task = new XmlDocument();
             task.Load(Path.Combine(plc, "PlcTask.TcTTO"));
             Assert.Equal(new[] { "MAIN", "PRG_SccX", "PRG_Diag" }, task.SelectNodes("//PouCall/Name").Cast<XmlNode>().Select(n => n.InnerText));
+        }
+
+        [Fact]
+        public void TestObjectNeedsTask()
+        {
+            string path = Data.Copy("twincat");
+            File.Delete(Path.Combine(path, "TcProject", "Plc1", "PlcTask.TcTTO"));
+            Assert.Equal(-14, Run.Jobs($"<Twincat testobject=\"1\"><Path>{path}</Path><Export>{Path.Combine(Data.Temp(), "Export")}</Export></Twincat>"));
         }
 
         [Fact]
@@ -101,6 +111,12 @@ namespace ElraTec.Tests
             Assert.Contains("s := 'a THEN b'; \n", code);
             Assert.Contains("(* IF\n  THEN *)\n", code);
             Assert.Contains("IF c AND_THEN d OR_ELSE e THEN \n coverage(", code);
+
+            source = Prepare("x := 1;\nIF s = 'a' OR s = 'b' OR s = 'c' THEN\n  s := 'http://h'; (* a *) y := 2; (* b *)\nEND_IF\nbUndo := TRUE;\n");
+            Assert.Equal("FB_Test:6,7b,9", Lines(source));
+            code = File.ReadAllText(source.GetFullName());
+            Assert.Contains("OR s = 'c' THEN \n coverage(", code);
+            Assert.Contains("s := 'http://h';  y := 2; \n", code);
         }
 
         [Fact]

@@ -237,9 +237,10 @@ namespace ElraTec.Generator.Twincat
 
         public bool WriteAny(string strVarName, bool value)
         {
-            // The handle is not checked, so an unknown variable still reaches WriteAny with handle
-            // 0.
+            // An unknown variable gives handle 0 and no write.
             uint handle = getHandle(strVarName);
+            if (handle == 0)
+                return false;
 
             CDebug.Info2("Write : " + strVarName + " Value = " + value.ToString());
 
@@ -251,6 +252,8 @@ namespace ElraTec.Generator.Twincat
         public bool WriteAny(string strVarName, Int32 value)
         {
             uint handle = getHandle(strVarName);
+            if (handle == 0)
+                return false;
 
             CDebug.Info("Write : " + strVarName + " Value = " + value.ToString());
 
@@ -356,7 +359,7 @@ namespace ElraTec.Generator.Twincat
             foreach (System.Management.Automation.PSObject state in PlcState)
             {
                 string strTargetPlatform = state.Members["TargetHardware"].Value.ToString();
-                CDebug.Info("Targetinfo : " + targetInfo.ToString());
+                CDebug.Info("Targetinfo : " + strTargetPlatform);
             }
 
             return targetInfo;

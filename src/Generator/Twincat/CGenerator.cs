@@ -28,6 +28,12 @@ namespace ElraTec.Generator.Twincat
         private List<CPlcProject> plcList = null;
         private string strTcVersion = "";
         private const string strDefaultPath = "C:\\testresult";
+        /// <summary>
+        /// Longest waits in ms: for a runtime state, a login or the coverage file, and for the
+        /// test run.
+        /// </summary>
+        private const int s32StateTimeout = 120000;
+        private const int s32TestTimeout = 1800000;
 
         protected override EState_t Build()
         {
@@ -94,12 +100,18 @@ namespace ElraTec.Generator.Twincat
                         return true;
                     }
                 }
+                tool.Close();
             }
             return false;
         }
 
         private bool NewSolution(string strTemplate)
         {
+            // An IDE that is still open is closed before the new one starts.
+            if (tool != null)
+            {
+                CloseSolution();
+            }
             tool = new CVisualStudio();
             string version = m_Job.Version();
             if (version == null)
@@ -139,15 +151,13 @@ namespace ElraTec.Generator.Twincat
             project.SetJob(m_Job);
             project.SetProjectFile(sln);
 
-
+            plcList = new List<CPlcProject>();
 
             if (project != null)
             {
                 plc = project.GetPlcList();
                 if (plc != null)
                 {
-                    plcList = new List<CPlcProject>();
-
                     foreach (string strPlc in plc)
                     {
                         CPlcProject element = new CPlcProject(strPlc);
@@ -170,8 +180,6 @@ namespace ElraTec.Generator.Twincat
                 }
             }
 
-            // Throws NullReferenceException if the project reports no PLC list on the first call,
-            // because plcList is still null.
             return plcList.ToArray();
         }
 
@@ -220,9 +228,11 @@ namespace ElraTec.Generator.Twincat
                         else
                         {
                             CDebug.Log(".......Done!");
-                            // The state reflects the last project only; a later success overwrites
-                            // an earlier error.
-                            state = EState_t.eDone;
+                            // A later success does not overwrite an earlier error.
+                            if (state != EState_t.eError)
+                            {
+                                state = EState_t.eDone;
+                            }
                         }
                     }
                 }
@@ -314,7 +324,10 @@ namespace ElraTec.Generator.Twincat
 
                         // Schedules the coverage program in the first task so it runs on the
                         // target.
-                        element.AddElement("PRG_SccX", principal.GetFirstTask());
+                        if (!element.AddElement("PRG_SccX", principal.GetFirstTask()))
+                        {
+                            return EState_t.eError;
+                        }
                     }
                     catch (System.NullReferenceException exp)
                     {
@@ -353,6 +366,7 @@ namespace ElraTec.Generator.Twincat
                 if (!tool.SetTargetPlatform(m_Job.Target()))
                 {
                     CDebug.Error("Failed to set Targetplatform!");
+                    CloseSolution();
                     return EState_t.eError; 
                 }
 
@@ -367,12 +381,13 @@ namespace ElraTec.Generator.Twincat
                 if (!twincat.Connect(m_Job.Connection()))
                 {
                     CDebug.Error("No Connection possible!");
+                    CloseSolution();
                     return EState_t.eError;
                 }
 
 
                 // Wenn im Run ist muss neu gestartet werden, denn der Build erzeugt neue Speicherstellen hierauf können wir uns dann nicht verbinden.
-                if (sysManager.IsTwinCATStarted())
+                if (sysManager != null && sysManager.IsTwinCATStarted())
                 {
                     if (!restartTwincat(twincat,sysManager))
                     {
@@ -390,12 +405,20 @@ namespace ElraTec.Generator.Twincat
                         CDebug.Info("Login");
                         element.Command(CPlcProject.ECommandType_t.eLogIn);
                         Wait(1000);
-                        // Repeats login every second until the runtime reports it; this never ends
-                        // if login keeps failing.
+                        // Repeats login every second until the runtime reports it, at most for
+                        // s32StateTimeout.
+                        int s32Waited = 0;
                         while (!twincat.IsLoggedIn(element.GetAmsPort()))
                         {
+                            if (s32Waited >= s32StateTimeout)
+                            {
+                                CDebug.Error("Login failed!");
+                                CloseSolution();
+                                return EState_t.eError;
+                            }
                             element.Command(CPlcProject.ECommandType_t.eLogIn);
                             Wait(1000);
+                            s32Waited += 1000;
                         }
                         CDebug.Info("Start");               
                         element.Command(CPlcProject.ECommandType_t.eStart);
@@ -444,12 +467,19 @@ namespace ElraTec.Generator.Twincat
             if (state != AdsState.Config)
             {
                 CDebug.Info("Wait for Config-Mode");
-                // Retries the config request every 1.5 s until reached; only an invalid state ends
-                // the loop early.
+                // Retries the config request every 1.5 s until reached; an invalid state ends the
+                // loop early, and it gives up after s32StateTimeout.
+                int s32Waited = 0;
                 while (state != AdsState.Config)
                 {
+                    if (s32Waited >= s32StateTimeout)
+                    {
+                        CDebug.Error("Config-Mode not reached!");
+                        return false;
+                    }
                     connection.SetState(AdsState.Config);
                     Wait(1500);
+                    s32Waited += 1500;
                     state = connection.GetState();
                     if (state == AdsState.Invalid)
                     {
@@ -503,12 +533,19 @@ namespace ElraTec.Generator.Twincat
             if (state != AdsState.Run)
             {
                 CDebug.Info("Wait for RUN-State");
-                // Retries the run request every 1.5 s until reached; only an invalid state ends
-                // the loop early.
+                // Retries the run request every 1.5 s until reached; an invalid state ends the
+                // loop early, and it gives up after s32StateTimeout.
+                int s32Waited = 0;
                 while (state != AdsState.Run)
                 {
+                    if (s32Waited >= s32StateTimeout)
+                    {
+                        CDebug.Error("RUN-State not reached!");
+                        return false;
+                    }
                     connection.SetState(AdsState.Run);
                     Wait(1500);
+                    s32Waited += 1500;
                     state = connection.GetState();
                     if (state == AdsState.Invalid)
                     {
@@ -549,11 +586,18 @@ namespace ElraTec.Generator.Twincat
             if (connection.WriteAny("GVL_Test.bStart",true))
             {
                 CDebug.Info("Test is Running");
-                // Polls every 0.5 s with no timeout until the PLC reports ready.
+                // Polls every 0.5 s until the PLC reports ready, at most for s32TestTimeout.
+                int s32Waited = 0;
                 while (connection.ReadBool("GVL_Test.bReady") != "True")
                 {
+                    if (s32Waited >= s32TestTimeout)
+                    {
+                        CDebug.Error("Test not ready in time!");
+                        return EState_t.eError;
+                    }
                     CDebug.Info("Test is active.... please wait!");
                     Wait(500);
+                    s32Waited += 500;
                 }
                 connection.WriteAny("GVL_Test.bStart", false);
                 return EState_t.eDone;
@@ -590,12 +634,19 @@ namespace ElraTec.Generator.Twincat
                 strPath = m_Job.ExportPath();
             }
             // Starting PRG_SccX makes the PLC write its coverage file; state 6 marks completion
-            // and is polled without timeout.
+            // and is polled at most for s32StateTimeout.
             con.WriteAny("PRG_SccX.i_bStart",true);
             string strData = "";
+            int s32Waited = 0;
             while (strData != "6")
             {
+                if (s32Waited >= s32StateTimeout)
+                {
+                    CDebug.Error("Coverage file not written in time!");
+                    return EState_t.eError;
+                }
                 Wait(500);
+                s32Waited += 500;
                 strData = con.ReadInteger("PRG_SccX.o_eState");
             }
             // Resetting the start flag lets the coverage program be triggered again.
@@ -631,7 +682,10 @@ namespace ElraTec.Generator.Twincat
                 cover.setResultFile(strResultCoverage);
                 // Converts the raw coverage file into Cobertura using the info.dat written by
                 // CreateTestObject.
-                cover.Create();
+                if (!cover.Create())
+                {
+                    return EState_t.eError;
+                }
 
                 strResultCoverage = strPath + "\\junit.xml";
 
@@ -641,6 +695,10 @@ namespace ElraTec.Generator.Twincat
                     return EState_t.eError;
                 }
 
+            }
+            else
+            {
+                return EState_t.eError;
             }
 
             return EState_t.eDone;

@@ -87,10 +87,10 @@ namespace ElraTec.Generator.Twincat
         private readonly string strXPathLib = "/ns:Project/ns:ItemGroup/ns:LibraryReference[contains(@Include,'%NAME')]";
         private readonly string strXPathPlaceHolder = "/ns:Project/ns:ItemGroup/ns:PlaceholderReference[contains(@Include,'%NAME')]";
         /// <summary>
-        /// Matches any element whose text contains the name, so a key that is a substring of
-        /// another key can select the wrong parameter.
+        /// Matches any element below the library whose text contains the name, so a key that is a
+        /// substring of another key can select the wrong parameter.
         /// </summary>
-        private readonly string strXPathKey = "//ns:*[text()[contains(.,'%NAME')]]";
+        private readonly string strXPathKey = ".//ns:*[text()[contains(.,'%NAME')]]";
 
         public CPlcProject(string strName)
         {

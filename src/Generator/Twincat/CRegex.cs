@@ -43,9 +43,10 @@ namespace ElraTec.Generator.Twincat
         
         private const string strCodeIF              = @".*[ \)\t]*(THEN|ELSE|END_IF;?)";
         /// <summary>
-        /// The negative lookahead stops "do" matching as the start of a longer word.
+        /// The word boundary and the negative lookahead keep "do" from matching inside a longer
+        /// word.
         /// </summary>
-        private const string strCodeLOOP            = @"^.*do(?![A-z])|END_WHILE;?|END_FOR;?";
+        private const string strCodeLOOP            = @"^.*\bdo(?![A-z])|END_WHILE;?|END_FOR;?";
         /// <summary>
         /// Matches numeric case labels such as 3: or 1..5:, and (?!=) keeps assignments := from
         /// counting as labels.
@@ -61,8 +62,11 @@ namespace ElraTec.Generator.Twincat
         /// </summary>
         public const string MultiLineComment        = @"(\(\*(?!.*\*\)))";
         public const string MultiLineCommentEnd     = @"(?!\(\*).*(\*\))";
-        public const string LineComment             = @"(?<BEGIN>^.*?)(?<COMMENT>(\/\/).*)";
-        public const string ClosedLineComment       = @"(?<BEGIN>^.*?)(?<COMMENT>\(\*.*\*\))";
+        /// <summary>
+        /// A // inside a string literal does not start a comment.
+        /// </summary>
+        public const string LineComment             = @"(?<BEGIN>^([^']|'[^']*')*?)(?<COMMENT>(\/\/).*)";
+        public const string ClosedLineComment       = @"(?<BEGIN>^.*?)(?<COMMENT>\(\*.*?\*\))";
         public const string RegExComment            = @"(\/\/)|(\(\*.*\*\))";
 
         public const string StringElement           = @"(?<BEGIN>.*?)(?<String>'.*?')(?<EOL>.*)";

@@ -201,9 +201,10 @@ namespace ElraTec.Generator.Twincat
 
 					// remove comments
 					regEx = CRegexBase.SearchPattern(strLine, CRegex.ClosedLineComment);
-					if (regEx != null)
+					while (regEx != null)
 					{                        
 						strLine = strLine.Replace(regEx.Groups["COMMENT"].Value, "");
+						regEx = CRegexBase.SearchPattern(strLine, CRegex.ClosedLineComment);
                     }
 
 					regEx = CRegexBase.SearchPattern(strLine, CRegex.LineComment);
@@ -260,9 +261,8 @@ namespace ElraTec.Generator.Twincat
 						uint  s32Line  = m_s32LineCounter + 1;
 						Boolean flg    = true;
 
-						strLine       = CRegex.InstrTemplate;
-						strLine       = strLine.Replace("%1", regEx.Groups["Code"].Value);
-						strLine       = strLine.Replace("%2", regEx.Groups["EOL"].Value);
+						// One pass, so a "%2%" string placeholder inside the code is kept.
+						strLine       = Regex.Replace(CRegex.InstrTemplate, "%1|%2", m => m.Value == "%1" ? regEx.Groups["Code"].Value : regEx.Groups["EOL"].Value);
 						strLine       = strLine.Replace("%id", GetIdentifier().ToString());
 						strLine       = strLine.Replace("%nb", s32Line.ToString());
 
