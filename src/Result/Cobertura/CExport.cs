@@ -48,7 +48,6 @@ internal class CExport : CResultFile
             if (!File.Exists(m_strInfoFile))
                 return;
 
-            m_Result = new Dictionary<string, CTestInfo>(); 
             CDebug.Info("CreateInfoDictionary : " + m_strInfoFile);
             CAesFile aesInfo = new CAesFile(m_strInfoFile);
             XmlDocument xml = new XmlDocument(); 
@@ -56,15 +55,9 @@ internal class CExport : CResultFile
             try
             {
                 xml.LoadXml(aesInfo.GetData());
-            }catch (XmlException ex)
+            }catch (Exception ex) when (ex is XmlException || ex is System.Security.Cryptography.CryptographicException)
             {
                 CDebug.Error("Info has invalid data : " + ex.Message);
-                m_Result = null;
-                return;
-            }catch (System.Security.Cryptography.CryptographicException ex)
-            {
-                CDebug.Error("Info has invalid data : " + ex.Message);
-                m_Result = null;
                 return;
             }
 
@@ -74,9 +67,11 @@ internal class CExport : CResultFile
             if (node == null)
             {
                 CDebug.Error("Info has invalid data : " + m_strInfoFile);
-                m_Result = null;
                 return;
             }
+
+            // The table exists only for a readable info file; Create fails without it.
+            m_Result = new Dictionary<string, CTestInfo>(); 
 
             s32TotalLines = int.Parse(node.Attributes["Lines-Valid"].InnerText);
             s32TotalBranches = int.Parse(node.Attributes["Branches-Valid"].InnerText); 
