@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using ElraTec.config;
 using ElraTec.Factory;
+using ElraTec.Result.Cobertura;
 
 namespace ElraTec.Generator.Base
 {
@@ -65,7 +66,7 @@ namespace ElraTec.Generator.Base
         {
             // Placeholders are filled by plain string replace, so each token must be replaced
             // before a later template could reintroduce it.
-            string strPrj = "<?xml version=\"1.0\"?>\n<Info Name=\"%PROJECT\" Path=\"%SOURCE\" Lines-Valid=\"%VALIDLINES\" Branches-Valid=\"%VALIDBRANCHES\">\n%CLASSLIST</Info>";
+            string strPrj = CCoverageInfoTemplate.strFileTemplate;
 
             string strClasses = "";
             string strPrograms;
@@ -86,7 +87,7 @@ namespace ElraTec.Generator.Base
                     // The class template is appended and then filled at once; every earlier class
                     // has already had its tokens replaced, so each Replace only hits the new
                     // entry.
-                    strClasses += "\t<Class Id=\"%CLASSID\" Name=\"%CLASSNAME\" Path=\"%SOURCE\" Lines-Valid=\"%VALIDLINES\" Branches-Valid=\"%VALIDBRANCHES\">\n%METHODLIST\t</Class>\n";
+                    strClasses += CCoverageInfoTemplate.strClassTemplate;
                     strPrograms = "";
 
                     // Per-class counters restart here; the project totals are kept in u32Lines and
@@ -104,11 +105,11 @@ namespace ElraTec.Generator.Base
                     file = (file + prg.GetClassName() + @"." + prg.GetFileEnding()).Replace('\\', System.IO.Path.DirectorySeparatorChar);
                     strClasses = strClasses.Replace("%SOURCE", file);
 
-                    foreach (ElraTec.Result.Cobertura.CMethod m in prg.GetCodeInfo())
+                    foreach (CMethod m in prg.GetCodeInfo())
                     {
                         // The method template has no %VALIDLINES token, so the replace on the next
                         // lines leaves it unchanged.
-                        strPrograms += "\t\t<method name=\"%METHODNAME\" signature=\"()V\">\n\t\t\t<lines>\n%LINELIST\t\t\t</lines>\n\t\t</method>\n";
+                        strPrograms += CCoverageInfoTemplate.strMethodTemplate;
                         strMethodLines = "";
 
                         strPrograms = strPrograms.Replace("%METHODNAME", m.GetName());
@@ -119,8 +120,8 @@ namespace ElraTec.Generator.Base
                         foreach (KeyValuePair<string, bool> line in m.GetBranchInfo())
                         {
                             // Branch flag is written as .NET bool text, "True" or "False".
-                            strMethodLines += "\t\t\t\t<line number=\"%NUMBER\" branch=\"%BRANCH\" />\n".Replace("%NUMBER", line.Key);
-                            strMethodLines = strMethodLines.Replace("%BRANCH", $"{line.Value}");
+                            strMethodLines += CCoverageInfoTemplate.strLineTemplate.Replace(CCoverageInfoTemplate.KeyLineNumber, line.Key);
+                            strMethodLines = strMethodLines.Replace(CCoverageInfoTemplate.KeyLineBranch, $"{line.Value}");
                             // Only lines flagged as branches are counted, so Branches-Valid is the
                             // number of branch lines, not of covered ones.
                             if (line.Value)
@@ -196,7 +197,7 @@ namespace ElraTec.Generator.Base
                 return false;
             }
             string src = System.IO.File.ReadAllText(strFile);
-            if (src.Contains("Exclude-SccX"))
+            if (src.Contains(CRegexBase.strExcludeKey))
             {
                 CDebug.Info($"Exclude : {strFile}");
                 return true;

@@ -81,17 +81,17 @@ namespace ElraTec.Generator.Lasal
         public const String MultiLineCommentEnd = @"(?!\(\*).*(\*\))";
 
         //Singleline comment - Ignore commented lines. Subsections identify BEGIN, COMMENT
-        public const String LineComment = @"(?<BEGIN>^.*?)(?<COMMENT>\/\/.*)";
+        public const String LineComment = @"(?<BEGIN>^([^""]|""[^""]*"")*?)(?<COMMENT>\/\/.*)";
 
         
         //Closed line comment from BEGIN to END
-        public const String ClosedLineComment = @"(?<BEGIN>^.*?)(?<COMMENT>\(\*.*\*\))";
+        public const String ClosedLineComment = @"(?<BEGIN>^.*?)(?<COMMENT>\(\*.*?\*\))";
 
         //Clear all LineComments
         public const String RegExComment = @"(\/\/)|(\(\*.*\*\))";
 
         //Find Strings in parameterlist to replace them with token
-        public const String StringElement = "(?<BEGIN>.*)(?<String>\".*\")(?<EOL>.*)";
+        public const String StringElement = "(?<BEGIN>.*?)(?<String>\".*?\")(?<EOL>.*)";
         
         //Find sigmatek attribute and mainlining setting and ignore
         public const String AttributeSigmatek = @"((?<Code>Sigmatek.*=.*)(?<Value>(true|false)))";

@@ -38,7 +38,7 @@ namespace ElraTec.Generator.Lasal
             switch (eClass)
             {
                 case ECode_t.eDeclaration:
-                    if(strLine.Contains("//{{LSL_IMPLEMENTATION"))
+                    if(strLine.Contains(CRegex.CodeImplementation))
                     {
                         eClass= ECode_t.eImplementation;
                         break;
@@ -60,7 +60,7 @@ namespace ElraTec.Generator.Lasal
             switch (eClass)
             {
                 case ECode_t.eDeclaration:
-                    if(strLine.Contains("//{{LSL_IMPLEMENTATION"))
+                    if(strLine.Contains(CRegex.CodeImplementation))
                     {
                         eClass= ECode_t.eImplementation;
                     }
@@ -80,7 +80,7 @@ namespace ElraTec.Generator.Lasal
                 // A function waits here until its header is found and every VAR block it declared
                 // has been closed by END_VAR.
                 case ECode_t.eDeclaration: //Check FunctionBegin
-                    if(strLine.Contains("--sccx"))
+                    if(strLine.Contains(CRegex.strExcludeMethod))
                     {
                         CDebug.Log("Exclude single Method");
                         eFunction = ECode_t.eIgnoreIt;
@@ -112,28 +112,28 @@ namespace ElraTec.Generator.Lasal
                         // emitted.
                         UInt32 nextCode=  m_s32LineCounter;
                         bool bMulti= false;
-                        myMatch = CRegexBase.SearchPattern(strLine,@"(^[\s]*$)|(?<Code>[ |\t])(?<EOL>.*)");
+                        myMatch = CRegexBase.SearchPattern(strLine,CRegex.FirstFunctionLine);
                         if(myMatch!=null)
                         {
                             if(strLine.Contains("END_VAR"))
                             {
                                 // A function whose last declaration line is END_VAR gets its first
                                 // marker right after END_VAR.
-                                strLine = "%1 %2 \n TestLib_LineCovered(%id,%nb);";
+                                strLine = CRegex.FirstLineTemplate2;
                             }
                             else
                             {
-                                Match m2 = CRegexBase.SearchPattern(strLine,@"(?<Code>.*[ \)\t](THEN|ELSE|END_IF;?)|^.* do(?![A-z])|END_WHILE;?|END_FOR;?|^\s+\w+(::)?\w+ *:(?!(=|:))( ?|\s)|^\s+([0-9])+(\..)*([0-9])* *:(?!=)( ?|\s)|ELSE|END_CASE;?)(?<EOL>.*)");
+                                Match m2 = CRegexBase.SearchPattern(strLine,CRegex.strCode);
                                 if(m2!=null)
                                 {
                                     nextCode= m_s32LineCounter+1;
                                     bMulti=true;
                                     myMatch = m2;
-                                    strLine = "TestLib_LineCovered(%id,%nb); \n %1 \n TestLib_LineCovered(%id,%nb2); %2";
+                                    strLine = CRegex.FirstInstrTemplate;
                                 }
                                 else
                                 {
-                                    strLine = "%1 TestLib_LineCovered(%id,%nb); \n %2  ";
+                                    strLine = CRegex.FirstLineTemplate1;
                                 }
                             }
                             // %nb2 must be replaced before %nb, or the "%nb" inside "%nb2" would
@@ -151,14 +151,14 @@ namespace ElraTec.Generator.Lasal
                 case ECode_t.eImplementation:
                     // An opening (* with no closing *) on the same line starts a block comment;
                     // lines stay untouched until *) appears.
-                    myMatch = CRegexBase.SearchPattern(strLine,@"(\(\*(?!.*\*\)))");
+                    myMatch = CRegexBase.SearchPattern(strLine,CRegex.MultiLineComment);
                     if(myMatch!=null)
                     {
                         bComment = true;
                     }
                     if(bComment)
                     {
-                        if(CRegexBase.SearchPattern(strLine,@"(?!\(\*).*(\*\))")!=null)
+                        if(CRegexBase.SearchPattern(strLine,CRegex.MultiLineCommentEnd)!=null)
                         {
                             bComment = false;
                         }
@@ -166,14 +166,14 @@ namespace ElraTec.Generator.Lasal
                     }
                     // Inline comments are stripped first so keywords inside them are not taken for
                     // control flow.
-                    myMatch = CRegexBase.SearchPattern(strLine,@"(?<BEGIN>^.*?)(?<COMMENT>\(\*.*?\*\))");
+                    myMatch = CRegexBase.SearchPattern(strLine,CRegex.ClosedLineComment);
                     while(myMatch!=null)
                     {
                         strLine = strLine.Replace(myMatch.Groups["COMMENT"].Value, "");
-                        myMatch = CRegexBase.SearchPattern(strLine,@"(?<BEGIN>^.*?)(?<COMMENT>\(\*.*?\*\))");
+                        myMatch = CRegexBase.SearchPattern(strLine,CRegex.ClosedLineComment);
                     }
                     // A // inside a string literal does not start a comment.
-                    myMatch = CRegexBase.SearchPattern(strLine,@"(?<BEGIN>^([^""]|""[^""]*"")*?)(?<COMMENT>\/\/.*)");
+                    myMatch = CRegexBase.SearchPattern(strLine,CRegex.LineComment);
                     if(myMatch!=null)
                     {
                         strLine = myMatch.Groups["BEGIN"].Value;
@@ -181,11 +181,11 @@ namespace ElraTec.Generator.Lasal
                     // Each string literal is swapped for a numbered placeholder such as "%0%", so
                     // keywords inside strings are not matched; identical literals share one
                     // placeholder. They are restored after instrumentation.
-                    myMatch = CRegexBase.SearchPattern(strLine,@"(?<BEGIN>.*?)(?<String>"".*?"")(?<EOL>.*)");
+                    myMatch = CRegexBase.SearchPattern(strLine,CRegex.StringElement);
                     Dictionary<string, string> stringdict = new Dictionary<string, string>();
                     while(myMatch!=null)
                     {
-                        string replacestr = "\"%xxx%\"".Replace("xxx",stringdict.Count.ToString());
+                        string replacestr = CRegex.StringReplacement.Replace("xxx",stringdict.Count.ToString());
                         if(stringdict.ContainsKey(myMatch.Groups["String"].Value))
                         {
                             replacestr = stringdict[myMatch.Groups["String"].Value];
@@ -195,16 +195,16 @@ namespace ElraTec.Generator.Lasal
                             stringdict.Add(myMatch.Groups["String"].Value, replacestr);
                         }
                         strLine= strLine.Replace(myMatch.Groups["String"].Value,replacestr);
-                        myMatch = CRegexBase.SearchPattern(myMatch.Groups["EOL"].Value,@"(?<BEGIN>.*?)(?<String>"".*?"")(?<EOL>.*)");
+                        myMatch = CRegexBase.SearchPattern(myMatch.Groups["EOL"].Value,CRegex.StringElement);
                     }
                     // After THEN, ELSE, DO, a case label or an END_ keyword, a marker for the next
                     // line number is inserted behind the keyword.
-                    myMatch = CRegexBase.SearchPattern(strLine,@"(?<Code>.*[ \)\t](THEN|ELSE|END_IF;?)|^.* do(?![A-z])|END_WHILE;?|END_FOR;?|^\s+\w+(::)?\w+ *:(?!(=|:))( ?|\s)|^\s+([0-9])+(\..)*([0-9])* *:(?!=)( ?|\s)|ELSE|END_CASE;?)(?<EOL>.*)");
+                    myMatch = CRegexBase.SearchPattern(strLine,CRegex.strCode);
                     if(myMatch!=null)
                     {
                         UInt32 nextCode=  m_s32LineCounter+1;
                         bool bType=true;
-                        strLine = "%1 \n TestLib_LineCovered(%id,%nb); %2";
+                        strLine = CRegex.InstrTemplate;
                         // One pass, so a "%2%" string placeholder inside the code is kept.
                         strLine = Regex.Replace(strLine, "%1|%2", m => m.Value == "%1" ? myMatch.Groups["Code"].Value : myMatch.Groups["EOL"].Value);
                         strLine = strLine.Replace("%id", GetIdentifier().ToString());
@@ -257,7 +257,7 @@ namespace ElraTec.Generator.Lasal
             
             // Constructors are functions whose name equals the class name, e.g. FUNCTION
             // Motor::Motor.
-            Match myMatch = CRegexBase.SearchPattern(strLine,@"(?<Type>FUNCTION (__CDECL )?(GLOBAL |VIRTUAL GLOBAL |VIRTUAL |)(?<Class>([A-z0-9])+)(::)(?<Function>([A-z0-9])+))");
+            Match myMatch = CRegexBase.SearchPattern(strLine,CRegex.Method);
             if(myMatch!= null)
             {
                 if(myMatch.Groups["Function"].Success)
@@ -277,10 +277,10 @@ namespace ElraTec.Generator.Lasal
             
             // Accessor forms such as Cls::Val::Read are tried first and stored as Val_Read; plain
             // Cls::Func is the fallback.
-            Match myMatch = CRegexBase.SearchPattern(strLine,@"(?<Type>FUNCTION (__CDECL )?(GLOBAL |VIRTUAL GLOBAL |VIRTUAL |)(?<Class>([A-z0-9])+)(::)(?<Function>([A-z0-9])+)(?<Scope>((::)(Read|Write|NewInst))))");
+            Match myMatch = CRegexBase.SearchPattern(strLine,CRegex.Server);
             if(myMatch== null)
             {
-                myMatch = CRegexBase.SearchPattern(strLine,@"(?<Type>FUNCTION (__CDECL )?(GLOBAL |VIRTUAL GLOBAL |VIRTUAL |)(?<Class>([A-z0-9])+)(::)(?<Function>([A-z0-9])+))");
+                myMatch = CRegexBase.SearchPattern(strLine,CRegex.Method);
             }
             if(myMatch!= null)
             {
@@ -311,7 +311,7 @@ namespace ElraTec.Generator.Lasal
             {
                 return true;
             }
-            Match myMatch = CRegexBase.SearchPattern(strLine,@"^[ \t]*(?<INPUT>VAR_INPUT)|(?<OUTPUT>VAR_OUTPUT)|(?<LOCAL>\bVAR(?!_A-Za-z0-9))\b");
+            Match myMatch = CRegexBase.SearchPattern(strLine,CRegex.Declaration);
             if(myMatch!=null)
             {
                 if(myMatch.Groups["INPUT"].Success)
@@ -329,7 +329,7 @@ namespace ElraTec.Generator.Lasal
             }
             if(bDeclarationPart)
             {
-                myMatch = CRegexBase.SearchPattern(strLine, @"(?<Code>[ |\t]*END_VAR)");
+                myMatch = CRegexBase.SearchPattern(strLine, CRegex.DeclarationEnd);
                 if(myMatch!= null)
                 {
                     // Each END_VAR uses up one of the VAR blocks counted in the first pass; at
@@ -343,7 +343,7 @@ namespace ElraTec.Generator.Lasal
 
         void ReadDeclaration(string strLine)
         {
-            Match myMatch = CRegexBase.SearchPattern(strLine,@"(?<Class>([A-z0-9])+)( : CLASS)");
+            Match myMatch = CRegexBase.SearchPattern(strLine,CRegex.ClassDecl);
             if(myMatch!=null)
             {
                 SetClassName(myMatch.Groups["Class"].ToString());
@@ -352,10 +352,10 @@ namespace ElraTec.Generator.Lasal
         
          void ReadFunctions(string strLine)
         {
-            Match myMatch = CRegexBase.SearchPattern(strLine,@"(?<Type>FUNCTION (__CDECL )?(GLOBAL |VIRTUAL GLOBAL |VIRTUAL |)(?<Class>([A-z0-9])+)(::)(?<Function>([A-z0-9])+)(?<Scope>((::)(Read|Write|NewInst))))");
+            Match myMatch = CRegexBase.SearchPattern(strLine,CRegex.Server);
             if(myMatch== null)
             {
-                myMatch = CRegexBase.SearchPattern(strLine,@"(?<Type>FUNCTION (__CDECL )?(GLOBAL |VIRTUAL GLOBAL |VIRTUAL |)(?<Class>([A-z0-9])+)(::)(?<Function>([A-z0-9])+))");
+                myMatch = CRegexBase.SearchPattern(strLine,CRegex.Method);
             }
             if(myMatch!=null)
             {
@@ -373,7 +373,7 @@ namespace ElraTec.Generator.Lasal
                     CDebug.Info(" Function "+ strFunctionName);
                 }
             }
-            myMatch = CRegexBase.SearchPattern(strLine,@"^[ \t]*(?<INPUT>VAR_INPUT)|(?<OUTPUT>VAR_OUTPUT)|(?<LOCAL>\bVAR(?!_A-Za-z0-9))\b");
+            myMatch = CRegexBase.SearchPattern(strLine,CRegex.Declaration);
             // VAR blocks before the first function header are not counted.
             if(myMatch!=null && m_Declarations.ContainsKey(strFunctionName))
             {
@@ -408,7 +408,7 @@ namespace ElraTec.Generator.Lasal
                 {
                     // Only the first line with "Sigmatek ... = true/false" counts; without one the
                     // class is treated as not excluded.
-                    Match myMatch = CRegexBase.SearchPattern(line,@"((?<Code>Sigmatek.*=.*)(?<Value>(true|false)))");
+                    Match myMatch = CRegexBase.SearchPattern(line,CRegex.AttributeSigmatek);
                     if(myMatch!=null)
                     {
                         bool retVal = (myMatch.Groups["Value"].Value== "true");

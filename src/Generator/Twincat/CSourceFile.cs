@@ -232,7 +232,7 @@ namespace ElraTec.Generator.Twincat
 
 					while (regEx != null)
 					{
-						string strReplace = "\"%xxx%\"".Replace("xxx", replaceList.Count.ToString());
+						string strReplace = CRegex.StringReplacement.Replace("xxx", replaceList.Count.ToString());
 
 						if (replaceList.ContainsKey(regEx.Groups["String"].Value))
 						{
