@@ -52,7 +52,7 @@ namespace ElraTec.Generator.Lasal
             {
                 // The checksum is read right after going online and is only logged here.
                 m_u32Checksum = Lasal32.GetDescCrc(m_ConnectionHandle);
-                CDebug.Info("Connected to " + strIp + " Controller - CRC = " + m_u32Checksum.ToString(), 50, "Connect");
+                CDebug.Info("Connected to " + strIp + " Controller - CRC = " + m_u32Checksum.ToString());
                 return true;
             }
             Disconnect();
@@ -85,11 +85,11 @@ namespace ElraTec.Generator.Lasal
                 return true;
             }
 
-            CDebug.Error("Failed to write " + strVarName, 82, "WriteValue");
+            CDebug.Error("Failed to write " + strVarName);
             // bAccessDenied is only inspected after a failed write.
             if (bAccessDenied)
             {
-                CDebug.Error("Access denied!", 85, "WriteValue");
+                CDebug.Error("Access denied!");
             }
             return false;
         }
@@ -106,7 +106,7 @@ namespace ElraTec.Generator.Lasal
                 return u32Val.ToString();
             }
 
-            CDebug.Error("Failed to read " + strVarName, 103, "ReadValue");
+            CDebug.Error("Failed to read " + strVarName);
             // Failures return INVALID rather than throwing; getTestLibState treats that text as
             // state -1 without logging it.
             return INVALID;
@@ -131,7 +131,7 @@ namespace ElraTec.Generator.Lasal
         {
             if(Lasal32.IsOnlineH(m_ConnectionHandle) == false)
             {
-                CDebug.Error("Controller is not connected!", 130, "isRunning");
+                CDebug.Error("Controller is not connected!");
                 return false;
             }
 
@@ -168,7 +168,7 @@ namespace ElraTec.Generator.Lasal
             // matter.
             if(Lasal32.FileInfoH(m_ConnectionHandle, strFileToLoad, out u32_Size, out u32_Zero, out u32_Zero, out attr) == false)
             {
-                CDebug.Error("Failed to get Fileinfo " + strFileToLoad, 174, "ReadFile");
+                CDebug.Error("Failed to get Fileinfo " + strFileToLoad);
                 return false;
             }
 
@@ -178,11 +178,11 @@ namespace ElraTec.Generator.Lasal
             {
                 // Overwrites any existing local file of the same name.
                 File.WriteAllBytes(strFileToSave, result);
-                CDebug.Info("Save File to " + strFileToSave, 183, "ReadFile");
+                CDebug.Info("Save File to " + strFileToSave);
                 return true;
             }
 
-            CDebug.Error("Failed to save File " + strFileToSave, 186, "ReadFile");
+            CDebug.Error("Failed to save File " + strFileToSave);
 
             return false;
         }
@@ -194,12 +194,12 @@ namespace ElraTec.Generator.Lasal
 
             if (Lasal32.LslFileDeleteH(m_ConnectionHandle, strFile, LSL_DELETE_FILE, out error_Value) == true)
             {
-                CDebug.Info("Delete File " + strFile, 200, "DeleteFile");
+                CDebug.Info("Delete File " + strFile);
                 return true;
             }
 
-            CDebug.Error("Failed to delete File " + strFile, 204 ,"DeleteFile");
-            CDebug.Error("Errorcode : " + error_Value.ToString(), 205, "DeleteFile");
+            CDebug.Error("Failed to delete File " + strFile);
+            CDebug.Error("Errorcode : " + error_Value.ToString());
             return false;
         }
 
@@ -210,12 +210,12 @@ namespace ElraTec.Generator.Lasal
 
             if (Lasal32.LslFileDeleteH(m_ConnectionHandle, strDirectory, LSL_DELETE_DIR, out error_Value) == true)
             {
-                CDebug.Info("Remove Directory " + strDirectory, 218, "DeleteDirectory");
+                CDebug.Info("Remove Directory " + strDirectory);
                 return true;
             }
 
-            CDebug.Error("Failed to delete Directory " + strDirectory, 222, "DeleteDirectory");
-            CDebug.Error("Errorcode : " + error_Value.ToString(), 223, "DeleteDirectory");
+            CDebug.Error("Failed to delete Directory " + strDirectory);
+            CDebug.Error("Errorcode : " + error_Value.ToString());
             return false;
         }
     }
