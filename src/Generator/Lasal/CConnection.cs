@@ -70,7 +70,7 @@ namespace ElraTec.Generator.Lasal
 
         public override bool WriteValue(String strVarName, String strValue)
         {
-            UInt32 u32 = Lasal32.GetLasalIdH(m_ConnectionHandle, strVarName);
+            UInt32 u32LasalId = Lasal32.GetLasalIdH(m_ConnectionHandle, strVarName);
            
             Boolean bAccessDenied;
             
@@ -79,7 +79,7 @@ namespace ElraTec.Generator.Lasal
             UInt32 u32Val = UInt32.Parse(strValue);
             
 
-            if(Lasal32.CallWriteMethodOfServerH(m_ConnectionHandle, u32Val, u32, out bAccessDenied))
+            if(Lasal32.CallWriteMethodOfServerH(m_ConnectionHandle, u32Val, u32LasalId, out bAccessDenied))
             {
                
                 return true;
@@ -96,11 +96,11 @@ namespace ElraTec.Generator.Lasal
 
         public override String ReadValue(String strVarName)
         {
-            UInt32 u32 = Lasal32.GetLasalIdH(m_ConnectionHandle, strVarName);
+            UInt32 u32LasalId = Lasal32.GetLasalIdH(m_ConnectionHandle, strVarName);
             
             UInt32 u32Val;
 
-            if (Lasal32.CallReadMethodOfServerH(m_ConnectionHandle, out u32Val, u32))
+            if (Lasal32.CallReadMethodOfServerH(m_ConnectionHandle, out u32Val, u32LasalId))
             {
 
                 return u32Val.ToString();

@@ -32,9 +32,9 @@ namespace ElraTec.Generator.Lasal
         /// Both result paths keep the %PATH% key until CreateResult fills it in once; after that a
         /// later Result() value has no effect.
         /// </summary>
-        private String m_strJuniPath = "%PATH%\\" + "junit.xml";
+        private String m_strJUnitPath = strKeyPath + "\\junit.xml";
 
-        private String m_strCoveragePath = "%PATH%\\" + "coverage.xml";
+        private String m_strCoveragePath = strKeyPath + "\\coverage.xml";
 
         /* Path to default LASAL executable */
         private readonly String m_strDefaultToolPath = @"C:\Program Files (x86)\Sigmatek\Lasal\Class2\Bin\Lasal2.exe";
@@ -50,7 +50,7 @@ namespace ElraTec.Generator.Lasal
 
         private readonly String m_strTemplateTestobject = @"\Generator\template\tmpTestobject.py";
 
-        private readonly String m_strDestination = "%PATH%\\tmp.py";
+        private readonly String m_strDestination = strKeyPath + "\\tmp.py";
 
         /// <summary>
         /// The process id in the name keeps parallel runs from sharing one script, such as
@@ -301,7 +301,7 @@ namespace ElraTec.Generator.Lasal
                 return EState_t.eError;
             } 
 
-            return CGeneratorBase.EState_t.eDone;
+            return EState_t.eDone;
 
         }
 
@@ -346,12 +346,12 @@ namespace ElraTec.Generator.Lasal
                     // A configured result folder takes priority; the next replace only fills paths
                     // that still hold the key.
                     m_strCoveragePath = m_strCoveragePath.Replace(strKeyPath, m_Job.Result());
-                    m_strJuniPath = m_strJuniPath.Replace(strKeyPath, m_Job.Result());
+                    m_strJUnitPath = m_strJUnitPath.Replace(strKeyPath, m_Job.Result());
                 }
 
                 /* Default Result Path */
                 m_strCoveragePath = m_strCoveragePath.Replace(strKeyPath, strDefaultPath);
-                m_strJuniPath = m_strJuniPath.Replace(strKeyPath, strDefaultPath);
+                m_strJUnitPath = m_strJUnitPath.Replace(strKeyPath, strDefaultPath);
 
                 if (m_Connection.ReadFile(m_strCoveragePath, strLocalFile) == false)
                 {
@@ -373,9 +373,9 @@ namespace ElraTec.Generator.Lasal
                 }
 
                 strLocalFile = strExportDir + "\\junit.xml";
-                if (m_Connection.ReadFile(m_strJuniPath, strLocalFile) == false)
+                if (m_Connection.ReadFile(m_strJUnitPath, strLocalFile) == false)
                 {
-                    CDebug.Error("Failed to get jUnit File " + m_strJuniPath);
+                    CDebug.Error("Failed to get jUnit File " + m_strJUnitPath);
                     eStatus = EState_t.eError;
                 }
 
@@ -389,7 +389,7 @@ namespace ElraTec.Generator.Lasal
 
             // The controller files are deleted even when a download failed or no connection was
             // made.
-            m_Connection.DeleteFile(m_strJuniPath);
+            m_Connection.DeleteFile(m_strJUnitPath);
             m_Connection.DeleteFile(m_strCoveragePath);
             m_Connection.Disconnect();
             return eStatus;
@@ -550,7 +550,7 @@ namespace ElraTec.Generator.Lasal
 
             try
             {
-                using (Process proces = m_Process = Process.Start(m_Info))
+                using (m_Process = Process.Start(m_Info))
                 {
                     m_Process.WaitForExit();
 

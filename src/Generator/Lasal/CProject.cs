@@ -72,7 +72,7 @@ namespace ElraTec.Generator.Lasal
                             CDebug.Info("Found Class " + strShortName + " : " + strClassFile);
                             // Indexing overwrites, so a repeated class name keeps only the last
                             // file.
-                            m_FileDict[strShortName] = (CSourceFileBase)source;
+                            m_FileDict[strShortName] = source;
                         }
                         
                     }
@@ -120,7 +120,7 @@ namespace ElraTec.Generator.Lasal
 
                 String tempPath;
                 /* remove .\ and put rest behind the project Path */
-                tempPath = m_ProjectFile.GetPath() + strNetworkFile.Replace(@"." + @"\","\\");
+                tempPath = m_ProjectFile.GetPath() + strNetworkFile.Replace(@".\","\\");
 
                 pathList.Add(tempPath);
                 CDebug.Info("Found Network " + tempPath);
@@ -142,22 +142,22 @@ namespace ElraTec.Generator.Lasal
 
                     String strClass = node.Attributes["Name"].InnerText;
 
-                    String s32Path = m_ProjectFile.GetPath() + @"\Class\" + strClass;
+                    String strClassPath = m_ProjectFile.GetPath() + @"\Class\" + strClass;
                     
                     /* IgnoreList of exportbuilder */
-                    if (IsExcluded(s32Path + "\\" + strClass + ".st") == true)
+                    if (IsExcluded(strClassPath + "\\" + strClass + ".st") == true)
                     {
                         continue;
                     }
 
-                    CSourceFile source = new CSourceFile(s32Path + "\\" + strClass + ".st");
+                    CSourceFile source = new CSourceFile(strClassPath + "\\" + strClass + ".st");
                     if (source != null)
                     {
-                        m_FileDict[strClass] = (CSourceFileBase)source;
+                        m_FileDict[strClass] = source;
                     }
                     else
                     {
-                        CDebug.Error("No Instance received! Failed to add Sourcefile " + s32Path);
+                        CDebug.Error("No Instance received! Failed to add Sourcefile " + strClassPath);
                     }
                 }
                 

@@ -141,7 +141,7 @@ namespace ElraTec.Generator.Lasal
                             strLine = strLine.Replace("%1", myMatch.Groups["Code"].Value);
                             strLine = strLine.Replace("%2", myMatch.Groups["EOL"].Value);
                             strLine = strLine.Replace("%id", GetIdentifier().ToString());
-                            strLine = strLine.Replace("%nb2", (nextCode).ToString());
+                            strLine = strLine.Replace("%nb2", nextCode.ToString());
                             strLine = strLine.Replace("%nb", m_s32LineCounter.ToString());
                             AddLineInfo(nextCode,bMulti);
                             eFunction= ECode_t.eImplementation;
@@ -435,7 +435,7 @@ namespace ElraTec.Generator.Lasal
         bool bDeclarationPart= false;
         bool bComment = false;
         bool bSigmatek= false;
-        Base.CSourceFileBase.ECode_t eClass;
-        Base.CSourceFileBase.ECode_t eFunction;
+        ECode_t eClass;
+        ECode_t eFunction;
     }
 }
