@@ -6,6 +6,8 @@ using ElraTec.Generator.Base;
 
 using ElraTec.VisualStudio;
 using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Management.Automation;
 using System.Management.Automation.Language;
 
 
@@ -270,12 +272,12 @@ namespace ElraTec.Generator.Twincat
 			strCommand        = strCommand.Replace("$src", QuoteArgument(strFileToLoad));
 			strCommand        = strCommand.Replace("$dst", QuoteArgument(strFileToSave));
 
-			System.Collections.ObjectModel.Collection<System.Management.Automation.PSObject> PlcState = m_Shell.Execute(strCommand);
+			Collection<PSObject> results = m_Shell.Execute(strCommand);
 
 			// Any output from the copy command counts as an error; empty output means success.
-			foreach (System.Management.Automation.PSObject state in PlcState)
+			foreach (PSObject result in results)
 			{
-				CDebug.Error(state.ToString());
+				CDebug.Error(result.ToString());
 
 				return false;
 			}
@@ -294,13 +296,13 @@ namespace ElraTec.Generator.Twincat
 
             strCommand = strCommand.Replace("$NetId", QuoteArgument(m_strNetId));
 
-            System.Collections.ObjectModel.Collection<System.Management.Automation.PSObject> PlcState = m_Shell.Execute(strCommand);
+            Collection<PSObject> results = m_Shell.Execute(strCommand);
 
             // The first result with a known State value wins; no result or an unknown value gives
             // Invalid.
-            foreach (System.Management.Automation.PSObject state in PlcState)
+            foreach (PSObject result in results)
             {
-                string strState = state.Members["State"].Value.ToString();
+                string strState = result.Members["State"].Value.ToString();
                 CDebug.Info("AdsState : " + strState);
 
                 if (m_GetAdsState.ContainsKey(strState))
@@ -353,12 +355,12 @@ namespace ElraTec.Generator.Twincat
 
             strCommand = strCommand.Replace("$NetId", QuoteArgument(m_strNetId));
 
-            System.Collections.ObjectModel.Collection<System.Management.Automation.PSObject> PlcState = m_Shell.Execute(strCommand);
+            Collection<PSObject> results = m_Shell.Execute(strCommand);
 
             // The platform read here is only logged; the returned value stays AnyCPU.
-            foreach (System.Management.Automation.PSObject state in PlcState)
+            foreach (PSObject result in results)
             {
-                string strTargetPlatform = state.Members["TargetHardware"].Value.ToString();
+                string strTargetPlatform = result.Members["TargetHardware"].Value.ToString();
                 CDebug.Info("Targetinfo : " + strTargetPlatform);
             }
 
@@ -372,13 +374,13 @@ namespace ElraTec.Generator.Twincat
 
             strCommand = strCommand.Replace("$NetId", QuoteArgument(m_strNetId));
 
-            System.Collections.ObjectModel.Collection<System.Management.Automation.PSObject> PlcState = m_Shell.Execute(strCommand);
+            Collection<PSObject> results = m_Shell.Execute(strCommand);
 
             // The last returned object's Build value wins; "Unknown" stays when the command
             // returns nothing.
-            foreach (System.Management.Automation.PSObject state in PlcState)
+            foreach (PSObject result in results)
             {
-               strVersion = state.Members["Build"].Value.ToString();
+               strVersion = result.Members["Build"].Value.ToString();
             }
 
             return strVersion;

@@ -285,15 +285,15 @@ namespace ElraTec.Generator.Twincat
             CProjectFile sln = new CProjectFile(m_Job.ExportPath());
             sln.SearchFile();
 
-            CProject principal = new CProject();
+            CProject project = new CProject();
             if (sln != null)
             {
-                principal.SetJob(m_Job);
-                principal.SetProjectFile(sln);
+                project.SetJob(m_Job);
+                project.SetProjectFile(sln);
                 // The copy source lets source files be matched to their originals when preparing
                 // the test copy.
-                principal.SetCopySource(proj.GetPath());
-                foreach (var item in principal.GetSourceFiles())
+                project.SetCopySource(proj.GetPath());
+                foreach (var item in project.GetSourceFiles())
                 {
                     if (item.Exists())
                     {
@@ -305,8 +305,8 @@ namespace ElraTec.Generator.Twincat
 
                 // Export info is stored in info.dat in the copy; CreateResult reads it to build
                 // the Cobertura report.
-                CAesFile setting = new CAesFile(m_Job.ExportPath() + "\\info.dat");
-                setting.SetData(principal.ExportInfo());
+                CAesFile aesFile = new CAesFile(m_Job.ExportPath() + "\\info.dat");
+                aesFile.SetData(project.ExportInfo());
             }
 
             CDebug.Log("Prepare Testobject for download!");
@@ -324,7 +324,7 @@ namespace ElraTec.Generator.Twincat
 
                         // Schedules the coverage program in the first task so it runs on the
                         // target.
-                        if (!element.AddElement("PRG_SccX", principal.GetFirstTask()))
+                        if (!element.AddElement("PRG_SccX", project.GetFirstTask()))
                         {
                             return EState_t.eError;
                         }

@@ -248,10 +248,10 @@ namespace ElraTec.Generator.Twincat
             return m_strLibraryTitle;
         }
 
-        public void SetProject(EnvDTE.Project project)
+        public void SetProject(Project project)
         {
             m_project = project;
-            m_SysManager = project.Object as TCatSysManagerLib.ITcSysManager7;
+            m_SysManager = project.Object as ITcSysManager7;
             if (m_SysManager == null)
             {
                 CDebug.Error("No Sysmanager received!");
@@ -374,19 +374,19 @@ namespace ElraTec.Generator.Twincat
         /// Adds a Parameter with Key and Value in the parent's namespace, tied to the GVL_PARAMETER
         /// list.
         /// </summary>
-        private void addLibraryParameter(XmlDocument source,XmlNode xmlLibrary,string strKey, string strValue)
+        private void addLibraryParameter(XmlDocument source,XmlNode xmlParameters,string strKey, string strValue)
         {
-            XmlElement parameter = source.CreateElement("Parameter",xmlLibrary.NamespaceURI);
+            XmlElement parameter = source.CreateElement("Parameter",xmlParameters.NamespaceURI);
             parameter.SetAttribute("ListName", "GVL_PARAMETER");
-            XmlElement key = source.CreateElement("Key",xmlLibrary.NamespaceURI);
+            XmlElement key = source.CreateElement("Key",xmlParameters.NamespaceURI);
             key.InnerText = strKey;
-            XmlElement value = source.CreateElement("Value", xmlLibrary.NamespaceURI);
+            XmlElement value = source.CreateElement("Value", xmlParameters.NamespaceURI);
             value.InnerText = strValue;
 
             parameter.AppendChild(key);
             parameter.AppendChild(value);
 
-            xmlLibrary.AppendChild(parameter);
+            xmlParameters.AppendChild(parameter);
         }
     }
 }
