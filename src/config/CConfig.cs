@@ -156,14 +156,14 @@ namespace ElraTec.config
         private List<string> BuildFileList(XmlNamespaceManager nsmgr, XmlNode root, string strTag)
         {
             CDebug.Info($"Build Filelist {strTag}");
-            XmlNode exception = root.SelectSingleNode(strTag, nsmgr);
+            XmlNode listNode = root.SelectSingleNode(strTag, nsmgr);
 
-            if (exception == null)
+            if (listNode == null)
             {
                 return null;
             }
 
-            XmlNodeList source = exception.SelectNodes(m_FileLists[strTag], nsmgr);
+            XmlNodeList source = listNode.SelectNodes(m_FileLists[strTag], nsmgr);
 
             if (source == null)
             {

@@ -1,7 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
 using ElraTec.Result.Cobertura;
-using static ElraTec.Generator.Base.CFileBase;
 
 namespace ElraTec.Generator.Base
 {

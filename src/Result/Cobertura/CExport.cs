@@ -174,16 +174,16 @@ internal class CExport : CResultFile
                 strClassString = strClassString.Replace(CResultTemplate.KeyBranchRate, info.GetBranchRate());
                 
                 
-                Dictionary<string, CMethod> m_Method = info.GetMethodDictionary();
+                Dictionary<string, CMethod> methods = info.GetMethodDictionary();
                 Dictionary<string, string> result = info.GetResult(); 
                 
                 strMethodString = "";
                 strLineString = ""; 
 
-                foreach (string strName in m_Method.Keys)
+                foreach (string strName in methods.Keys)
                 {
 
-                    CMethod method = m_Method[strName]; 
+                    CMethod method = methods[strName]; 
                     string strMethodLineString = "";
                     strMethodString = AddFunction(strMethodString, method.GetName());
                     KeyValuePair<string, bool>[] lineList = method.GetBranchInfo();
