@@ -6,7 +6,6 @@ namespace ElraTec.Result.Cobertura
     public class CMethod
     {
         private string m_strName;
-        private Dictionary<string, string> m_LineInfo = new Dictionary<string, string>();
         private Dictionary<string, bool> m_LineBranchInfo = new Dictionary<string, bool>();
 
         private int m_s32LineCounter; 
@@ -20,12 +19,6 @@ namespace ElraTec.Result.Cobertura
             return m_strName; 
         }
 
-        public void AddLineInfo(string line, string count)
-        {
-            m_LineInfo.Add(line, count); 
-        }
-        
-        
         public void AddLineInfo(string line, bool bBranch)
         {
             m_LineBranchInfo.Add(line, bBranch); 
@@ -38,11 +31,6 @@ namespace ElraTec.Result.Cobertura
         }
         
                  
-
-        public KeyValuePair<string, string>[] GetLineInfo()
-        {
-            return m_LineInfo.ToArray(); 
-        }
 
         public int GetValidLines()
         {

@@ -34,11 +34,6 @@ namespace ElraTec.Result.Cobertura
             return -1; 
         }
 
-        public int GetLines()
-        {
-            return m_LineInfo.Keys.Count; 
-        }
-
         public Dictionary<string, string> GetResult()
         {
             return m_LineInfo;
